@@ -1,0 +1,17 @@
+using System;
+using EnvDTE;
+
+namespace TortaTec.EnvDte
+{
+	internal interface ICodeElementVisitor
+	{
+		bool Visit	(Project project);
+		bool Visit	(ProjectItem projectItem);
+		bool Visit	(CodeNamespace codeNamespace);
+		bool Visit	(CodeClass codeClass);
+		bool Visit	(CodeInterface codeClass);
+		bool Visit	(CodeFunction codeFunction);
+
+		bool Visit	(Exception e);
+	}
+}
