@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using EnvDTE;
 
 using TortaTec.EnvDte;
+using Thread = System.Threading.Thread;
 
 namespace TestDriven.Services
 {

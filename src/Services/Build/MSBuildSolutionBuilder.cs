@@ -10,6 +10,7 @@ using Microsoft.Build.Framework;
 using TestDriven.Services.TestRunner;
 using TortaTec.EnvDte;
 using ITaskItem = Microsoft.Build.Framework.ITaskItem;
+using Thread = System.Threading.Thread;
 using BuildTask = TestDriven.Services.Build.BuildTask;
 
 namespace TestDriven.Services.Build {

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Diagnostics;
 using EnvDTE;
 using TortaTec.EnvDte;
+using Thread = System.Threading.Thread;
 
 namespace TestDriven.Services.Build {
 	/// <summary>

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Threading;
 using EnvDTE;
 using TortaTec.ManagedAddIns.Services;
+using Thread = System.Threading.Thread;
 
 namespace TestDriven.Services.Commands
 {

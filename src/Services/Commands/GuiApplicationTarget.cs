@@ -7,6 +7,7 @@ using TortaTec.ManagedAddIns;
 using TortaTec.ManagedAddIns.Services;
 using TortaTec.EnvDte;
 using TestDriven.Configuration;
+using Process = System.Diagnostics.Process;
 
 namespace TestDriven.Services.Commands
 {

@@ -254,7 +254,7 @@ namespace TestDriven.Services.Reflector
 		{
 			if(dte != null)
 			{
-				IntPtr handle = new IntPtr(dte.MainWindow.HWnd);
+				IntPtr handle = dte.MainWindow.HWnd;
 				return new Win32Window(handle);
 			}
 			return null;

@@ -5,9 +5,6 @@ using System.Net;
 
 namespace TestDriven.Services.Reflector
 {
-	public delegate void DownloadProgressHandler(float percent);
-	public delegate void DownloadCompleteHandler(byte[] downloadData);
-	public delegate void DownloadExceptionHandler(Exception exception);
 
 	public class DownloadInfo
 	{

@@ -5,8 +5,8 @@ using System.Runtime.Remoting.Lifetime;
 using EnvDTE;
 using TortaTec.ManagedAddIns.Services;
 using TestDriven.TestRunner;
-using TestDriven.VSUtils;
 using System.Diagnostics;
+using StackFrame = System.Diagnostics.StackFrame;
 
 namespace TestDriven.Services.TestRunner
 {

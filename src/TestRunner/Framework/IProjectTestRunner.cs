@@ -1,0 +1,7 @@
+namespace TestDriven.TestRunner.Framework
+{
+	public interface IProjectTestRunner
+	{
+		EnvDTE.Project CurrentProject { set; }
+	}
+}
