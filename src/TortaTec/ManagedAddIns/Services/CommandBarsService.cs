@@ -23,19 +23,24 @@ namespace TortaTec.ManagedAddIns.Services
 		/// </summary>
 		public ICommandBar FindCommandBar(string path)
 		{
+			CommandBar commandBar = FindBar(path);
+			return commandBar == null ? null : new Bar(commandBar);
+		}
+
+		internal CommandBar FindBar(string path)
+		{
 			string[] names = path.Split('/');
-			CommandBar commandBar;
 			try
 			{
-				commandBar = commandBars[names[0]];
+				CommandBar commandBar = commandBars[names[0]];
 				for (int i = 1; i < names.Length; i++)
 					commandBar = ((CommandBarPopup) commandBar.Controls[names[i]]).CommandBar;
+				return commandBar;
 			}
 			catch (Exception)
 			{
 				return null;
 			}
-			return commandBar == null ? null : new Bar(commandBar);
 		}
 
 		public ICommandBarButton AddButton(ICommandBar commandBar, string caption, Image image, bool beginGroup, EventHandler click)

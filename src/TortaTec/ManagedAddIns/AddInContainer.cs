@@ -1,0 +1,39 @@
+using System;
+using System.ComponentModel;
+using EnvDTE;
+
+namespace TortaTec.ManagedAddIns
+{
+	/// <summary>
+	/// Holds the add-in's services and command targets; serves the DTE and every
+	/// component by its type.
+	/// </summary>
+	public class AddInContainer : Container, IServiceProvider
+	{
+		private DTE dte;
+
+		public AddInContainer(DTE dte)
+		{
+			this.dte = dte;
+		}
+
+		protected override object GetService(Type serviceType)
+		{
+			if (serviceType == typeof(DTE))
+				return dte;
+
+			foreach (IComponent component in Components)
+			{
+				if (serviceType.IsInstanceOfType(component))
+					return component;
+			}
+
+			return base.GetService(serviceType);
+		}
+
+		object IServiceProvider.GetService(Type serviceType)
+		{
+			return GetService(serviceType);
+		}
+	}
+}
