@@ -54,7 +54,7 @@ namespace Host
 					case "callstack": studio.ShowCallStack(items[0], items[1], items[2], items.Skip(3).ToArray()); break;
 					case "exec":
 						int equals = value.IndexOf('=');
-						studio.ExecuteCommand(equals < 0 ? value : value.Substring(0, equals), equals < 0 ? null : value.Substring(equals + 1));
+						studio.ExecuteCommand("TestDriven.NET." + (equals < 0 ? value : value.Substring(0, equals)), equals < 0 ? null : value.Substring(equals + 1));
 						break;
 					case "click": studio.ClickButton(value); break;
 					case "wait": WaitForRun(addIn); i--; break;

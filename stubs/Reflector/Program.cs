@@ -1,14 +1,13 @@
 // Stand-in for the assembly browser (the real browser can't be had here): a window that lists the
 // assemblies of the [AssemblyManager] section of the Reflector.cfg beside the exe, and takes the
-// RemoteController's commands (WM_COPYDATA "Command\tvalue") into that list.
+// RemoteController's commands into that list and its selection line.
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace Reflector
 {
-	class BrowserForm : Form
+	public class BrowserForm : Form
 	{
 		private ListBox assemblies = new ListBox();
 		private Label selection = new Label();
@@ -38,21 +37,15 @@ namespace Reflector
 			}
 		}
 
-		protected override void WndProc(ref Message m)
+		/// <summary>A RemoteController command: LoadAssembly, UnloadAssembly or Select...Declaration.</summary>
+		public void Execute(string command, string value)
 		{
-			if(m.Msg == RemoteController.WM_COPYDATA)
-			{
-				RemoteController.COPYDATASTRUCT data = (RemoteController.COPYDATASTRUCT)m.GetLParam(typeof(RemoteController.COPYDATASTRUCT));
-				string[] command = Marshal.PtrToStringUni(data.lpData).Split('\t');
-				if(command[0] == "LoadAssembly")
-					assemblies.Items.Add(command[1]);
-				else if(command[0] == "UnloadAssembly")
-					assemblies.Items.Remove(command[1]);
-				else
-					selection.Text = command[1];
-				return;
-			}
-			base.WndProc(ref m);
+			if(command == "LoadAssembly")
+				assemblies.Items.Add(value);
+			else if(command == "UnloadAssembly")
+				assemblies.Items.Remove(value);
+			else
+				selection.Text = command + " " + value;
 		}
 	}
 

@@ -1,25 +1,12 @@
 // Stand-in for the assembly browser's remote control (the real browser can't be had here): hands
-// each command to the browser window as a WM_COPYDATA message "Command\tvalue".
+// each command to the browser window of that handle (one of this process; Mono gives no other).
 using System;
-using System.Runtime.InteropServices;
+using System.Windows.Forms;
 
 namespace Reflector
 {
 	public class RemoteController
 	{
-		internal const int WM_COPYDATA = 0x004A;
-
-		[StructLayout(LayoutKind.Sequential)]
-		internal struct COPYDATASTRUCT
-		{
-			public IntPtr dwData;
-			public int cbData;
-			public IntPtr lpData;
-		}
-
-		[DllImport("user32.dll")]
-		private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, ref COPYDATASTRUCT lParam);
-
 		private IntPtr hWnd;
 
 		public RemoteController(IntPtr hWnd)
@@ -37,18 +24,7 @@ namespace Reflector
 
 		private void send(string command, string value)
 		{
-			string text = command + "\t" + value;
-			COPYDATASTRUCT data = new COPYDATASTRUCT();
-			data.cbData = (text.Length + 1) * 2;
-			data.lpData = Marshal.StringToHGlobalUni(text);
-			try
-			{
-				SendMessage(hWnd, WM_COPYDATA, IntPtr.Zero, ref data);
-			}
-			finally
-			{
-				Marshal.FreeHGlobal(data.lpData);
-			}
+			((BrowserForm)Control.FromHandle(hWnd)).Execute(command, value);
 		}
 	}
 }

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Threading;
 using VisualStudio.Stub;
+using Xunit;
+
+// The sessions share the stand-in's build engine, the clipboard and the registry: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TestDriven.Tests
 {

@@ -23,3 +23,33 @@ namespace Sample.Tests
 		}
 	}
 }
+
+namespace Sample.Tests
+{
+	[TestFixture]
+	public abstract class MemoryFixtureBase
+	{
+	}
+
+	public class MemoryFixture : MemoryFixtureBase
+	{
+		[Test]
+		public void Recall()
+		{
+			Assert.AreEqual(0, new Memory().Recall());
+		}
+	}
+}
+
+namespace Sample.Calc.Testing.Core.Units
+{
+	[TestFixture]
+	public class ConverterTestFixture
+	{
+		[Test]
+		public void TestToInches()
+		{
+			Assert.AreEqual(1.0, new Sample.Calc.Core.Units.Converter().ToInches(2.54), 0.001);
+		}
+	}
+}

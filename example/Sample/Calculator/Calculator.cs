@@ -22,3 +22,27 @@ namespace Sample
 		}
 	}
 }
+
+namespace Sample
+{
+	public class Memory
+	{
+		public int Value;
+
+		public int Recall()
+		{
+			return Value;
+		}
+	}
+}
+
+namespace Sample.Calc.Core.Units
+{
+	public class Converter
+	{
+		public double ToInches(double centimetres)
+		{
+			return centimetres / 2.54;
+		}
+	}
+}

@@ -35,6 +35,7 @@ namespace TestDriven.Services.Build {
 			this.solutionFile = solutionFile;
 			string runtimeDirectory = RuntimeEnvironment.GetRuntimeDirectory();
 			this.engine = new Engine(runtimeDirectory);
+			this.engine.DefaultToolsVersion = "4.0"; // Mono's engine registers its default tasks only when this is set
 		}
 		
 		#region ISolutionBuilder Members

@@ -80,7 +80,7 @@ namespace TestDriven.Services.Commands
 		{
 			TestDrivenConfiguration config = new TestDrivenConfiguration();
 			foreach(TestRunnerInfo testRunnerInfo in config.TestRunners)
-				if (testRunnerInfo.Name == applicationName)
+				if (string.Compare(testRunnerInfo.Name, applicationName, true) == 0)
 					return testRunnerInfo.Application;
 			return null;
 		}

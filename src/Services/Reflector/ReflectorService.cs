@@ -362,7 +362,7 @@ namespace TestDriven.Services.Reflector
 		private static string createDirectoryToStoreReflector()
 		{
 			string userProfileFolderPath = Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-			string productFolderPath = Path.Combine(userProfileFolderPath, @"TortaTec\TestDriven.NET 2.0\Reflector");
+			string productFolderPath = Path.Combine(userProfileFolderPath, @"TortaTec\TestDriven.NET 2.0\Reflector".Replace('\\', Path.DirectorySeparatorChar));
 
 			if(!Directory.Exists(productFolderPath))
 				Directory.CreateDirectory(productFolderPath);

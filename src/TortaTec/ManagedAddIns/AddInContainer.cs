@@ -21,6 +21,9 @@ namespace TortaTec.ManagedAddIns
 		{
 			if (serviceType == typeof(DTE))
 				return dte;
+			// Components asks for this service itself: answering it from Components would recurse.
+			if (serviceType == typeof(ContainerFilterService))
+				return null;
 
 			foreach (IComponent component in Components)
 			{

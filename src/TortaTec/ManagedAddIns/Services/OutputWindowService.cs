@@ -58,7 +58,8 @@ namespace TortaTec.ManagedAddIns.Services
 
 		public void BringOutputWindowToFront()
 		{
-			dte.Windows.Item(Constants.vsWindowKindOutput).Activate();
+			// Shown, not activated: the test run reads the active window afterwards.
+			dte.Windows.Item(Constants.vsWindowKindOutput).Visible = true;
 			OutputWindowPane.Activate();
 		}
 

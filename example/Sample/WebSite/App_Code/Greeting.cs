@@ -1,0 +1,10 @@
+namespace Sample.Web
+{
+	public class Greeting
+	{
+		public string Hello()
+		{
+			return "Hello";
+		}
+	}
+}
