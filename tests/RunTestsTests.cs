@@ -99,7 +99,7 @@ namespace TestDriven.Tests
 				Assert.False(session.Exec("AbortTestRun"));
 				session.Studio.SelectItems(@"Calculator.Tests\Slow");
 				Assert.True(session.Exec("RunTests"));
-				while (!session.Text.Contains("Test started"))
+				for (int i = 0; i < 600 && !session.Text.Contains("Test started"); i++)
 					Thread.Sleep(100);
 				Thread.Sleep(500);
 				Assert.True(session.Exec("AbortTestRun"));
@@ -116,14 +116,15 @@ namespace TestDriven.Tests
 				string source = Path.Combine(session.SolutionDir, "Calculator.Tests", "CalculatorTests.cs");
 				session.Studio.OpenDocument(TESTS, 17);
 				string text = run(session, "RunTestsMSBuild");
-				Assert.Contains("Output/Build: ", text);
+				Assert.Contains("Output/Build: Configuration: Debug Platform: AnyCPU", text);
+				Assert.DoesNotContain("Build: succeeded", text);
 				Assert.Contains("Output/Test: 0 passed, 1 failed, 0 skipped", text);
 
-				session.Studio.EditDocument(TESTS, File.ReadAllText(source).Replace("new Calculator().Subtract(3, 2));", "new Calculator().Subtract(3, 2))"));
+				session.Studio.EditDocument(TESTS, File.ReadAllText(source).Replace("Subtract(3, 2));", "Subtract(3, 2))"));
 				text = run(session, "RunTestsMSBuild");
 				Assert.Contains("Saved: " + source, text);
-				Assert.Matches(@"Output/Build: .*CalculatorTests.cs\(17,\d+\): error CS1002", text);
-				Assert.Matches(@"Task: .*CalculatorTests.cs\(17\): ; expected", text);
+				Assert.Contains("Output/Build: CalculatorTests.cs(18,3): error CS1002: ; expected", text);
+				Assert.Contains("Task: CalculatorTests.cs(18): ; expected", text);
 				Assert.DoesNotContain("Test started", text);
 
 				int start = session.Lines.Count;

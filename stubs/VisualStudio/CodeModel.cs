@@ -355,7 +355,7 @@ namespace VisualStudio.Stub
 			}
 		}
 
-		/// <summary>The /// lines without the slashes, wrapped in doc; empty when there are none.</summary>
+		/// <summary>The /// lines without the slashes, wrapped in doc (an empty doc when there are none).</summary>
 		public string DocComment
 		{
 			get
@@ -367,7 +367,7 @@ namespace VisualStudio.Stub
 					.Where(l => l.StartsWith("///"))
 					.Select(l => l.Substring(3).Trim())
 					.ToArray();
-				return lines.Length == 0 ? "" : "<doc>\r\n" + string.Join("\r\n", lines) + "\r\n</doc>";
+				return "<doc>\r\n" + string.Concat(lines.Select(l => l + "\r\n")) + "</doc>";
 			}
 		}
 	}

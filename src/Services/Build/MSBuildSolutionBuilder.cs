@@ -131,6 +131,7 @@ namespace TestDriven.Services.Build {
 			}
 			
 			private void write(string text) {
+				if (!text.EndsWith("\n")) text += Environment.NewLine; // Mono's logger hands over lines without their line break
 				BuildTask buildTask = BuildTask.TryParse(text);
 				if (buildTask == null) {
 					hostFeedback.LogTextMessage(text);
@@ -143,7 +144,7 @@ namespace TestDriven.Services.Build {
 				string[] targetNames = new string[projectItemNames.Length];
 				for (int index = 0; index < projectItemNames.Length; index++) {
 					string projectItemName = projectItemNames[index];
-					string projectName = Path.GetFileName(projectItemName);
+					string projectName = projectItemName.Substring(projectItemName.LastIndexOf('\\') + 1);
 					targetNames[index] = toTargetName(projectName);
 				}
 				return targetNames;

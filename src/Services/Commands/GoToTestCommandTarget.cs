@@ -126,7 +126,7 @@ namespace TestDriven.Services.Commands
 		private static string findDocCommentTestCref(CodeElement codeElement)
 		{
 			string docComment = findDocComment(codeElement);
-			if (docComment == null || docComment.Length == 0)
+			if (docComment == null)
 				return null;
 
 			XmlDocument doc = new XmlDocument();
