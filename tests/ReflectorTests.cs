@@ -72,12 +72,12 @@ namespace TestDriven.Tests
 				Assert.Equal("\"" + Path.Combine(session.SolutionDir, "lib", "nunit.framework.dll") + "\"", assemblies[7]);
 				Assert.Contains("Couldn't open Reflector window", trace.ToString());
 
-				string module = Path.Combine(Folder, "Reflector.exe");
-				session.Studio.ShowCallStack(module, "Reflector.BrowserForm.Execute", "Reflector.BrowserForm", "command", "value");
+				session.Exec("Build");
+				string module = Path.Combine(session.SolutionDir, "Calculator", "bin", "Debug", "Calculator.dll");
+				session.Studio.ShowCallStack(module, "Sample.Calculator.Add", "Sample.Calculator", "a", "b");
 				Reflector(session);
-				File.WriteAllText("/tmp/rtrace.txt", trace.ToString() + "\n----\n" + session.Text);
 				Assert.Contains("AssemblyFile: " + module, trace.ToString());
-				Assert.Contains("Cref: M:Reflector.BrowserForm.Execute(System.String,System.String)", trace.ToString());
+				Assert.Contains("Cref: M:Sample.Calculator.Add(System.Int32,System.Int32)", trace.ToString());
 			}
 		}
 
@@ -85,15 +85,27 @@ namespace TestDriven.Tests
 		private static void Wizard(Session session, params Func<Form, bool>[] steps)
 		{
 			Exception error = null;
-			System.Threading.Thread thread = new System.Threading.Thread(() =>
+			Thread thread = new Thread(() =>
 			{
-				int step = 0;
+				int step = 0, ticks = 0;
 				System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
 				timer.Tick += delegate
 				{
 					Form form = Application.OpenForms.OfType<GetReflectorWizardForm>().FirstOrDefault();
-					if (form != null && step < steps.Length && steps[step](form))
-						step++;
+					if (form == null)
+						return;
+					try
+					{
+						if (++ticks > 300)
+							throw new TimeoutException("The wizard didn't finish");
+						if (step < steps.Length && steps[step](form))
+							step++;
+					}
+					catch (Exception e)
+					{
+						error = e;
+						form.Close();
+					}
 				};
 				timer.Start();
 				try { Reflector(session); }

@@ -128,7 +128,7 @@ namespace TestDriven.Tests
 				Assert.DoesNotContain("Test started", text);
 
 				int start = session.Lines.Count;
-				session.GetService<VSTestRunner>().Start("NUnit (no build)", false);
+				Assert.True(session.Exec("RunTestsWithoutBuild"));
 				session.WaitForRun();
 				text = string.Join("\n", session.Lines.Skip(start));
 				Assert.DoesNotContain("Build:", text);

@@ -23,6 +23,7 @@ namespace Host
   exec NAME[=ARGUMENT]       run the add-in's command TestDriven.NET.NAME
   click PATH                 click a command bar button
   wait                       wait until the test run has ended
+  sleep SECONDS              let the test run under way go on for a while
   findtests                  find the solution's tests
   gototest FULLNAME          go to a test by its full name";
 
@@ -58,6 +59,7 @@ namespace Host
 						break;
 					case "click": studio.ClickButton(value); break;
 					case "wait": WaitForRun(addIn); i--; break;
+					case "sleep": System.Threading.Thread.Sleep(int.Parse(value) * 1000); break;
 					case "findtests": FindTests(addIn); i--; break;
 					case "gototest": ((TestViewService) ((IServiceProvider) addIn).GetService(typeof(TestViewService))).GoToTest(value); break;
 					default:
