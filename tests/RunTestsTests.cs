@@ -123,6 +123,7 @@ namespace TestDriven.Tests
 				session.Studio.EditDocument(TESTS, File.ReadAllText(source).Replace("Subtract(3, 2));", "Subtract(3, 2))"));
 				text = run(session, "RunTestsMSBuild");
 				Assert.Contains("Saved: " + source, text);
+				Assert.Contains("Executed: File.SaveAll", text);
 				Assert.Contains("Output/Build: CalculatorTests.cs(18,3): error CS1002: ; expected", text);
 				Assert.Contains("Task: CalculatorTests.cs(18): ; expected", text);
 				Assert.DoesNotContain("Test started", text);

@@ -113,6 +113,7 @@ namespace VisualStudio.Stub
 
 		public void ExecuteCommand(string commandName, string commandArgs)
 		{
+			studio.Write("Executed: " + commandName);
 			commands.Find(commandName).Run(commandArgs);
 		}
 	}
