@@ -20,13 +20,7 @@ namespace TestDriven.Tests
 
 			public BuiltSample()
 			{
-				string sample = Path.Combine(Session.RepoDir, "example", "Sample");
-				foreach (string file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories).Where(f => !f.Contains("/bin/") && !f.Contains("/obj/")))
-				{
-					string to = Dir + file.Substring(sample.Length);
-					Directory.CreateDirectory(Path.GetDirectoryName(to));
-					File.Copy(file, to);
-				}
+				Session.Copy(Path.Combine(Session.RepoDir, "example", "Sample"), Dir);
 				Process build = Process.Start(new ProcessStartInfo("xbuild", "Sample.sln") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true });
 				build.StandardOutput.ReadToEnd();
 				build.WaitForExit();

@@ -73,7 +73,8 @@ namespace TestDriven.Tests
 			try { Directory.Delete(SolutionDir, true); } catch (IOException) { }
 		}
 
-		private static void Copy(string from, string to)
+		/// <summary>Copies a folder, leaving out the build's bin and obj folders.</summary>
+		internal static void Copy(string from, string to)
 		{
 			Directory.CreateDirectory(to);
 			foreach (string file in Directory.GetFiles(from))
