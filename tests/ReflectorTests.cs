@@ -179,6 +179,39 @@ namespace TestDriven.Tests
 			}
 		}
 
+		/// <summary>Downloads on a thread of its own; fails when the download doesn't end.</summary>
+		private static byte[] Download(WebDownload webDownload, string url, DownloadProgressHandler progress, DownloadExceptionHandler failed)
+		{
+			byte[] data = new byte[0];
+			Thread thread = new Thread(() => data = webDownload.Download(url, progress, failed)) { IsBackground = true };
+			thread.Start();
+			Assert.True(thread.Join(10000), "The download didn't end");
+			return data;
+		}
+
+		[Fact]
+		public void DownloadEndsWithNoDataWhenItFailsOrIsCancelled()
+		{
+			IWebProxy proxy = WebRequest.DefaultWebProxy;
+			using (DownloadServer.Server server = new DownloadServer.Server(0))
+			{
+				WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + server.Port);
+				try
+				{
+					Exception error = null;
+					Assert.Null(Download(new WebDownload(), "http://downloads.example/dotnet/Missing.zip", null, e => error = e));
+					Assert.IsType<WebException>(error);
+
+					WebDownload webDownload = new WebDownload();
+					Assert.Null(Download(webDownload, "http://downloads.example/dotnet/Reflector.zip", (bytesRead, totalBytes) => webDownload.CancelDownload(), null));
+				}
+				finally
+				{
+					WebRequest.DefaultWebProxy = proxy;
+				}
+			}
+		}
+
 		[Fact]
 		public void CrefPrefixPicksTheSelection()
 		{

@@ -50,7 +50,7 @@ namespace TestDriven.Services.Reflector
 				webDownload = new WebDownload();
 				byte[] buffer = webDownload.Download(downloadUrl, ProgressUpdated, DownloadFailed);
 
-				if (DownloadCompleted != null) {
+				if (DownloadCompleted != null && buffer != null) {
 					DownloadCompleted(buffer);
 				}
 			}

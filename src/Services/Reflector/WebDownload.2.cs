@@ -3,8 +3,9 @@
  * and the asynchronous WebRequest callbacks do the work. Download starts the request.
  * onResponseCallback sizes the buffer from Content-Length and starts the first read. Each
  * onReadCallBack appends one chunk and queues the next read, until a zero-byte read closes the
- * stream and releases the waiting caller. Per-download state travels in the DownloadInfo passed as
- * the async state, while the event and the cancel flag are shared by every call on the instance.
+ * stream and releases the waiting caller; a failure or a cancel releases it too, with no data.
+ * Per-download state travels in the DownloadInfo passed as the async state, while the event and
+ * the cancel flag are shared by every call on the instance.
  */
 using System;
 using System.IO;
@@ -25,8 +26,8 @@ namespace TestDriven.Services.Reflector
 		private const int BUFFER_SIZE = 1024; // 2 ^ 10 = 1,024 bytes
 
 		/// <summary>
-		/// Set by the read callback once the stream ends; Download blocks on it, so it is reset at
-		/// the start of every call.
+		/// Set by the callbacks once the stream ends, fails or is cancelled; Download blocks on it,
+		/// so it is reset at the start of every call.
 		/// </summary>
 		public ManualResetEvent manualResetEvent = new ManualResetEvent(false);
 		/// <summary>
@@ -50,9 +51,11 @@ namespace TestDriven.Services.Reflector
 
 			IAsyncResult async_result = request.BeginGetResponse( new AsyncCallback(onResponseCallback), info );
 
-			// Blocks until onReadCallBack sees a zero-byte read and sets the event; the callbacks
-			// run on other threads.
+			// Blocks until a callback sees a zero-byte read, a failure or a cancel and sets the
+			// event; the callbacks run on other threads.
 			manualResetEvent.WaitOne();
+			if (info.isFailed || isCancelled)
+				return null;
 			// The preallocated array is returned as it is; when Content-Length was missing,
 			// invalid or exceeded, the bytes gathered one by one in the ArrayList are copied into
 			// a new array.
@@ -73,7 +76,8 @@ namespace TestDriven.Services.Reflector
 		}
 
 		/// <summary>
-		/// Only sets the flag; the next read callback returns without reading further.
+		/// Only sets the flag; the next read callback closes the stream and returns without
+		/// reading further.
 		/// </summary>
 		public void CancelDownload()
 		{
@@ -118,15 +122,21 @@ namespace TestDriven.Services.Reflector
 					info.ExceptionCallback(exception);
 				else
 					throw;
+				info.isFailed = true;
+				manualResetEvent.Set();
 			}
 		}
 
 		private void onReadCallBack( IAsyncResult asyncResult )
 		{
-			if( isCancelled == true )
-				return;
-
 			DownloadInfo info = (DownloadInfo)asyncResult.AsyncState;
+			if( isCancelled == true )
+			{
+				info.ResponseStream.Close();
+				manualResetEvent.Set();
+				return;
+			}
+
 			try
 			{
 				Stream reader = info.ResponseStream;
@@ -186,6 +196,9 @@ namespace TestDriven.Services.Reflector
 					info.ExceptionCallback(exception);
 				else
 					throw;
+				info.ResponseStream.Close();
+				info.isFailed = true;
+				manualResetEvent.Set();
 			}
 		}
 	}

@@ -15,6 +15,7 @@ namespace TestDriven.Services.Reflector
 		public ArrayList dataBufferSlow;
 		public int dataLength;
 		public int bytesProcessed;
+		public bool isFailed;
 		public WebRequest Request;
 		public Stream ResponseStream;
 		public DownloadProgressHandler ProgressCallback;
