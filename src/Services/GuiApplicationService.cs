@@ -96,7 +96,9 @@ namespace TestDriven.Services {
 					switch (control.Caption) {
 						case "NUnit GUI":
 							control.Delete(false);
-							i++;
+							// The controls after it move up one place.
+							i--;
+							controlCount--;
 							break;
 					}
 				}

@@ -38,7 +38,7 @@ namespace TestDriven.Services
 
 		private FindTestsEventHandler _foundTestFixture;
 
-		private IDictionary _testCache = new Hashtable();
+		private IDictionary _testCache = Hashtable.Synchronized(new Hashtable());
 
 		public void GoToTest(string testPath)
 		{

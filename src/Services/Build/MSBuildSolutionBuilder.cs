@@ -124,6 +124,7 @@ namespace TestDriven.Services.Build {
 					result = engine.BuildProjectFile(solutionFile, targetNames, buildProperties, rawTargetOutputs);
 				} catch (Exception e) {
 					Trace.WriteLine(e);
+					hostFeedback.LogTextMessage(e.Message + Environment.NewLine);
 				} finally {
 					engine.BuildEnabled = savedBuildEnabled;
 					engine.UnregisterAllLoggers();

@@ -161,7 +161,9 @@ namespace TestDriven.Services.Commands
 			ArrayList fileList = new ArrayList();
 			dte.ExecuteCommand("Edit.Copy", "");
 			IDataObject data = Clipboard.GetDataObject();
-			string tsv = (string) data.GetData(typeof(string));
+			string tsv = data != null ? (string) data.GetData(typeof(string)) : null;
+			if (tsv == null)
+				return null;
 			System.IO.StringReader reader = new System.IO.StringReader(tsv);
 			while(true)
 			{

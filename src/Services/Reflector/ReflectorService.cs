@@ -131,6 +131,7 @@ namespace TestDriven.Services.Reflector
 
 				IWin32Window owner = findOwnerWindow();
 				DialogResult result = form.ShowDialog(owner);
+				form.Dispose();
 
 				if(result != DialogResult.OK)
 					return null;

@@ -69,8 +69,9 @@ namespace TestDriven.Services.Reflector
 			finally
 			{
 				// Unloading in finally drops the domain and everything loaded into it, even when
-				// matching throws.
+				// matching throws; the reference taken on the frame above is released.
 				AppDomain.Unload(sandbox);
+				Marshal.Release(stackFramePtr);
 			}
 		}
 

@@ -12,27 +12,28 @@ namespace TestDriven.Services.Reflector
 	{
 		internal static void UnzipFile(string zip, string entry, string file)
 		{
-			ZipFile z = new ZipFile(zip);
-			ZipEntry testZipEntry = z.GetEntry(entry);
-
-			int size = (int)testZipEntry.Size;
-			byte[] data = new byte[size];
-
-			using (Stream stream = z.GetInputStream(testZipEntry)) 
+			using (ZipFile z = new ZipFile(zip))
 			{
-				int pos = 0;
-				// Stream.Read can return fewer bytes than asked, so reading repeats until the
-				// entry's full size is filled.
-				while (pos < size) 
-					pos += stream.Read(data, pos, size - pos);
-			}
+				ZipEntry testZipEntry = z.GetEntry(entry);
 
-			using (Stream stream = System.IO.File.OpenWrite(file)) 
-			{
-				stream.Write(data, 0, size);
-			}
+				int size = (int)testZipEntry.Size;
+				byte[] data = new byte[size];
 
-			z.Close();
+				using (Stream stream = z.GetInputStream(testZipEntry)) 
+				{
+					int pos = 0;
+					// Stream.Read can return fewer bytes than asked, so reading repeats until the
+					// entry's full size is filled.
+					while (pos < size) 
+						pos += stream.Read(data, pos, size - pos);
+				}
+
+				// Create truncates a file that is already there.
+				using (Stream stream = System.IO.File.Create(file)) 
+				{
+					stream.Write(data, 0, size);
+				}
+			}
 		}
 	}
 }

@@ -720,6 +720,8 @@ namespace TestDriven.Services.TestRunner
 			catch (Exception exception)
 			{
 				Trace.WriteLine(exception);
+				if (!(exception is ThreadAbortException))
+					output.WriteLine(exception.Message);
 				result = null;
 			}
 

@@ -39,7 +39,11 @@ namespace TortaTec.EnvDte {
 		
 		public static void LoadProperties(Properties properties, IDictionary dictionary) {
 			foreach (object key in dictionary.Keys) {
-				properties.Item(key).Value = dictionary[key];
+				try {
+					properties.Item(key).Value = dictionary[key];
+				} catch (Exception) {
+					// A read-only property keeps its value; the others are still restored.
+				}
 			}
 		}
 	}
