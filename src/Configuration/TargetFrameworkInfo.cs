@@ -16,7 +16,7 @@ namespace TestDriven.Configuration
 
 		public TargetFrameworkInfo(XmlElement targetFramework)
 		{
-			parseAssemblyName(((XmlAttribute) targetFramework.Attributes["AssemblyName"]).Value);
+			parseAssemblyName(targetFramework.Attributes["AssemblyName"].Value);
 		}
 
 		public AssemblyName AssemblyName

@@ -111,7 +111,6 @@ namespace TestDriven.Services {
 			DTE dte = (DTE) GetService(typeof(DTE));
 			OutputWindowService outputWindowService = 
 				(OutputWindowService) GetService(typeof(OutputWindowService));
-			Solution solution = dte.Solution;
 			Project project = ProjectUtils.SelectedProject(dte);
 			if (project == null) {
 				outputWindowService.TextWriter.WriteLine(

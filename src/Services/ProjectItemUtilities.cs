@@ -36,8 +36,7 @@ namespace TestDriven.Services {
 			if (codeClassList.Count == 0) {
 				return null;
 			}
-			CodeElement codeClass = (CodeElement) codeClassList[0];
-			return codeClass;
+			return (CodeElement) codeClassList[0];
 		}
 
 		private class CodeClassVisitor {

@@ -268,7 +268,6 @@ namespace TestDriven.Services
 
 				if (result)
 				{
-					result = true;
 					string testFullName = codeFunction.FullName;
 					_testViewService.OnFoundTest(new FindTestsEventArgs(testFullName, codeFunction));
 				}

@@ -38,8 +38,6 @@ namespace TestDriven.Services.Commands
 
 			DocumentUtilities.SaveDocuments(dte);
 
-			TestTargetService testTargetService = (TestTargetService) 
-				base.GetService(typeof(TestTargetService));
 			Build(false);
 
 			handled = true;
@@ -51,8 +49,7 @@ namespace TestDriven.Services.Commands
 			ref vsCommandStatus StatusOption, 
 			ref object CommandText)
 		{
-			StatusOption = (vsCommandStatus) 
-				(vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled);
+			StatusOption = vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled;
 		}
 
 		public bool Build(bool waitForBuild)
@@ -62,7 +59,7 @@ namespace TestDriven.Services.Commands
 
 		private bool build(bool waitForBuild)
 		{
-			EnvDTE.SolutionBuild solutionBuild = ((EnvDTE._Solution) dte.Solution).SolutionBuild;
+			EnvDTE.SolutionBuild solutionBuild = dte.Solution.SolutionBuild;
 			if (!buildCommand(waitForBuild))
 			{
 				Trace.WriteLine("Doing full solution build.");
@@ -92,7 +89,7 @@ namespace TestDriven.Services.Commands
 			object argOut = null;
 			dte.Commands.Raise(buildSolutionCommand.Guid, buildSolutionCommand.ID, ref argIn, ref argOut);
 
-			EnvDTE.SolutionBuild solutionBuild = ((EnvDTE._Solution) dte.Solution).SolutionBuild;
+			EnvDTE.SolutionBuild solutionBuild = dte.Solution.SolutionBuild;
 			if (waitForBuild)
 				while(solutionBuild.BuildState == vsBuildState.vsBuildStateInProgress)
 					Thread.Sleep(100);

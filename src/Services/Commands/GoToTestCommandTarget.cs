@@ -197,8 +197,7 @@ namespace TestDriven.Services.Commands
 			ref vsCommandStatus StatusOption, 
 			ref object CommandText)
 		{
-			StatusOption = (vsCommandStatus) 
-				(vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled);
+			StatusOption = vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled;
 		}
 
 		class NamingConvention
@@ -261,7 +260,6 @@ namespace TestDriven.Services.Commands
 			list.Add(new NamingConvention(
 				"^M:(?<company>[^.()~]+)[.](?<app>[^.()~]+)[.](?<layer>[^.()~]+)[.](?<namespace>[^()~]*)[.](?<class>[^.()~]+)[.](?<method>[^()~]+)(?<parameters>.*)$",
 				"T:${company}.${app}.Testing.${layer}.${namespace}.${class}TestFixture"));
-			list.ToArray(typeof(NamingConvention));
 			this.namingConventions = (NamingConvention[]) list.ToArray(typeof(NamingConvention));
 		}
 	}

@@ -44,9 +44,9 @@ namespace TestDriven.Services.Commands
 			ref object CommandText)
 		{
 			if (application == null)
-				StatusOption = (vsCommandStatus) (vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusInvisible);
+				StatusOption = vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusInvisible;
 			else
-				StatusOption = (vsCommandStatus) (vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled);
+				StatusOption = vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled;
 		}
 
 		public void Exec(
@@ -90,7 +90,6 @@ namespace TestDriven.Services.Commands
 			DTE dte = (DTE) this.GetService(typeof(DTE));
 			OutputWindowService outputWindowService = (OutputWindowService) this.GetService(typeof(OutputWindowService));
 
-			Solution solution = dte.Solution;
 			Project project = ProjectUtils.SelectedProject(dte);
 			if (project == null)
 			{

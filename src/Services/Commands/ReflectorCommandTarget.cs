@@ -132,8 +132,7 @@ namespace TestDriven.Services.Commands
 			ref vsCommandStatus StatusOption, 
 			ref object CommandText)
 		{
-			StatusOption = (vsCommandStatus) 
-				(vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled);
+			StatusOption = vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled;
 		}
 
 		private static string[] findReferences(UIHierarchy hierarchy)

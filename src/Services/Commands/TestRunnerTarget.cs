@@ -28,8 +28,6 @@ namespace TestDriven.Services.Commands
 		{
 			VSTestRunner testRunner = (VSTestRunner) 
 				base.GetService(typeof(VSTestRunner));
-			bool runLastTargets = this.runLastTargets;
-
 			testRunner.Start(testRunnerName, runLastTargets);
 
 			handled = true;
@@ -44,8 +42,7 @@ namespace TestDriven.Services.Commands
 			VSTestRunner testRunner = (VSTestRunner) 
 				base.GetService(typeof(VSTestRunner));
 			if (!testRunner.IsTesting)
-				StatusOption = (vsCommandStatus) 
-					(vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled);
+				StatusOption = vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled;
 			else
 				StatusOption = vsCommandStatus.vsCommandStatusSupported;
 		}

@@ -152,8 +152,7 @@ namespace TestDriven.Services.Reflector
 			// which needs dte to have been set through Site.
 			processStartInfo.EnvironmentVariables["DTE_MainWindow"] = dte.MainWindow.HWnd.ToString();
 
-			Process process = Process.Start(processStartInfo);
-			return process;
+			return Process.Start(processStartInfo);
 		}
 
 		private static IntPtr waitForMainWindowHandle(Process process, int millis)

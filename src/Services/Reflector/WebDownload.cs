@@ -49,7 +49,7 @@ namespace TestDriven.Services.Reflector
 			info.ProgressCallback += progressCallback;
 			info.ExceptionCallback += exceptionCallback;
 
-			IAsyncResult async_result = request.BeginGetResponse( new AsyncCallback(onResponseCallback), info );
+			request.BeginGetResponse( new AsyncCallback(onResponseCallback), info );
 
 			// Blocks until a callback sees a zero-byte read, a failure or a cancel and sets the
 			// event; the callbacks run on other threads.
@@ -111,7 +111,7 @@ namespace TestDriven.Services.Reflector
 
 				Stream response_stream = response.GetResponseStream();
 				info.ResponseStream = response_stream;
-				IAsyncResult read_result = response_stream.BeginRead(info.BufferRead, 0, BUFFER_SIZE, 
+				response_stream.BeginRead(info.BufferRead, 0, BUFFER_SIZE, 
 					new AsyncCallback(onReadCallBack), info);
 			}
 			catch (Exception exception)
@@ -180,7 +180,7 @@ namespace TestDriven.Services.Reflector
 
 					// Queues the next chunk with this same callback, so reads run one at a time
 					// and in order.
-					IAsyncResult ar = reader.BeginRead( info.BufferRead, 0, BUFFER_SIZE,new AsyncCallback(onReadCallBack), info );
+					reader.BeginRead( info.BufferRead, 0, BUFFER_SIZE,new AsyncCallback(onReadCallBack), info );
 				}
 				else
 				{

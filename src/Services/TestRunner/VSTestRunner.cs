@@ -140,7 +140,7 @@ namespace TestDriven.Services.TestRunner
 				Project project = testTarget.GetParentProject();
 				string assemblyPath = null;
 
-				if (assemblyDictionary != null && assemblyDictionary.Count > 0 && project != null && project != null)
+				if (assemblyDictionary != null && assemblyDictionary.Count > 0 && project != null)
 					assemblyPath = (string) assemblyDictionary[project.Name];
 
 				if (assemblyPath == null)

@@ -122,7 +122,6 @@ namespace TestDriven.Services.TestRunner
 
 			if (m.Success)
 			{
-				string methodName = m.Groups["methodName"].Value;
 				string fileName = m.Groups["fileName"].Value;
 				int lineNumber = int.Parse(m.Groups["lineNumber"].Value);
 

@@ -85,7 +85,7 @@ namespace TortaTec.EnvDte {
 				}
 				project = project.ParentProjectItem.ContainingProject;
 			}
-			string solutionName = (string)((_Solution)project.DTE.Solution).Properties.Item("Name").Value;
+			string solutionName = (string)project.DTE.Solution.Properties.Item("Name").Value;
 			fullName = solutionName + "\\" + fullName;
 			return fullName;
 		}
@@ -124,7 +124,7 @@ namespace TortaTec.EnvDte {
 		/// <param name="str">String containing project macros.</param>
 		/// <returns></returns>
 		internal static string ExpandMacros(Project project, string str) {
-			string solutionPath = (string)((_Solution)project.DTE.Solution).Properties.Item("Path").Value;
+			string solutionPath = (string)project.DTE.Solution.Properties.Item("Path").Value;
 			string solutionDirectory = System.IO.Path.GetDirectoryName(solutionPath) + "\\";
 			str = str.Replace("$(SolutionDir)", solutionDirectory);
 
@@ -303,7 +303,7 @@ namespace TortaTec.EnvDte {
 			public event ProjectVisitedEventHandler ProjectVisited;
 
 			public void VisitSolution(Solution solution) {
-				foreach (Project project in (_Solution)solution) {
+				foreach (Project project in solution) {
 					VisitProject(project);
 				}
 			}
