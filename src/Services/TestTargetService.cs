@@ -89,7 +89,7 @@ namespace TestDriven.Services{
 				return null;
 			}
 
-			var name = CodeElementUtilities.GetNameForMember(codeElement);
+			string name = CodeElementUtilities.GetNameForMember(codeElement);
 			if(name==null){
 				return null;
 			}
@@ -152,12 +152,12 @@ namespace TestDriven.Services{
 			}
 			else{
 				// Check for project
-				var project = projectItem.Object as Project;
+				Project project = projectItem.Object as Project;
 				if(project!=null){
 					collectProjects(project, targetList);
 				}
 				else{
-					var cref = ProjectItemUtilities.GetCref(projectItem);
+					string cref = ProjectItemUtilities.GetCref(projectItem);
 					if( cref!=null ){
 						targetList.Add(new TestTarget(projectItem, cref));
 					}
@@ -191,7 +191,7 @@ namespace TestDriven.Services{
 
 			public void ProjectVisited(Project project)
 			{
-				var path = TortaTec.EnvDte.ProjectUtils.GetAssemblyPath(project);
+				string path = TortaTec.EnvDte.ProjectUtils.GetAssemblyPath(project);
 				if(path!=null){
 					targetList.Add(new TestTarget( project));
 				}
