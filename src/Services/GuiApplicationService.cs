@@ -82,7 +82,7 @@ namespace TestDriven.Services {
 				this.application = application;
 			}
 
-			public void ClickHandler(object sounce, EventArgs args) {
+			public void ClickHandler(object source, EventArgs args) {
 				service.startGuiApplication(application);
 			}
 		}

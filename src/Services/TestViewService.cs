@@ -208,7 +208,7 @@ namespace TestDriven.Services
 
 			public bool Visit(CodeClass codeClass)
 			{
-				bool result = isTextFixture(codeClass);
+				bool result = isTestFixture(codeClass);
 				
 				if (result)
 				{
@@ -220,7 +220,7 @@ namespace TestDriven.Services
 
 			}
 
-			private bool isTextFixture(CodeClass codeClass)
+			private bool isTestFixture(CodeClass codeClass)
 			{
 				foreach (CodeAttribute codeAttr in codeClass.Attributes)
 				{
@@ -238,7 +238,7 @@ namespace TestDriven.Services
 						{
 							CodeClass codeBase = (CodeClass) codeElement;
 							
-							if (isTextFixture(codeBase))
+							if (isTestFixture(codeBase))
 							{
 								return true;
 							}

@@ -85,8 +85,8 @@ namespace TestDriven.Services.Build {
 			Properties properties = dte.get_Properties("Environment", "ProjectsAndSolution");
 			LoggerVerbosity verbosity = (LoggerVerbosity)properties.Item("MSBuildOutputVerbosity").Value;
 			IHostFeedback hostFeedback = new HostFeedback(OutputWindowPane, TaskItems);
-			string projectItemName = dte.Solution.FileName;
-			return new MSBuildSolutionBuilder(hostFeedback, verbosity, projectItemName);
+			string solutionFile = dte.Solution.FileName;
+			return new MSBuildSolutionBuilder(hostFeedback, verbosity, solutionFile);
 		}
 		
 		private OutputWindowPane OutputWindowPane {

@@ -141,8 +141,8 @@ namespace TestDriven.Services.Reflector
 			// preload.
 			string reflectorConfigFilePath = Path.Combine(productFolderPath, "Reflector.cfg");
 			setupReflectorCfg(reflectorConfigFilePath, assemblyFiles);
-			string reflectorConfigFilePath2 = Path.Combine(productFolderPath, "Reflector.exe.config");
-			setupReflectorConfig(reflectorConfigFilePath2);
+			string reflectorExeConfigFilePath = Path.Combine(productFolderPath, "Reflector.exe.config");
+			setupReflectorConfig(reflectorExeConfigFilePath);
 
 			ProcessStartInfo processStartInfo = new ProcessStartInfo(reflectorExeFilePath);
 			// UseShellExecute must be false for EnvironmentVariables to reach the child process.
@@ -150,7 +150,7 @@ namespace TestDriven.Services.Reflector
 
 			// Passes the IDE main window handle to the child through an environment variable,
 			// which needs dte to have been set through Site.
-			processStartInfo.EnvironmentVariables["DTE_MainWindow"] = dte.MainWindow.HWnd.ToString();
+			processStartInfo.EnvironmentVariables[TestDriven.Reflector.ReflectorShared.WINDOW_HANDLE_VARIABLE_NAME] = dte.MainWindow.HWnd.ToString();
 
 			return Process.Start(processStartInfo);
 		}
@@ -292,8 +292,8 @@ namespace TestDriven.Services.Reflector
 					writer.WriteLine("\t\t\t</dependentAssembly>");
 				}
 
-				string s = Path.Combine(Path.GetDirectoryName(configFile), Path.GetFileNameWithoutExtension(configFile));
-				AssemblyName assemblyName = AssemblyName.GetAssemblyName(s);
+				string reflectorExeFilePath = Path.Combine(Path.GetDirectoryName(configFile), Path.GetFileNameWithoutExtension(configFile));
+				AssemblyName assemblyName = AssemblyName.GetAssemblyName(reflectorExeFilePath);
 
 				writer.WriteLine("\t\t\t<dependentAssembly>");
 				writer.WriteLine("\t\t\t\t<assemblyIdentity name='Reflector' publicKeyToken='18ca6bb8dd6a03c3' culture='neutral' />");

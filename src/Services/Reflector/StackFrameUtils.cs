@@ -75,9 +75,9 @@ namespace TestDriven.Services.Reflector
 			}
 		}
 
-		private bool getAssemblyFileAndCref(IntPtr stackFramePrt, out string assemblyFile, out string cref)
+		private bool getAssemblyFileAndCref(IntPtr stackFramePtr, out string assemblyFile, out string cref)
 		{
-			StackFrame stackFrame = (StackFrame)Marshal.GetObjectForIUnknown(stackFramePrt);
+			StackFrame stackFrame = (StackFrame)Marshal.GetObjectForIUnknown(stackFramePtr);
 			try
 			{
 				return getAssemblyFileAndCref(stackFrame, out assemblyFile, out cref);

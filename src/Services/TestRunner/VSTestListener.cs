@@ -217,7 +217,7 @@ namespace TestDriven.Services.TestRunner
             string exception = description + "\n" + stackTrace;
 
             StringReader stringReader = new StringReader(stackTrace);
-            bool first = false;
+            bool taskItemAdded = false;
             while (true)
             {
                 string line = stringReader.ReadLine();
@@ -227,7 +227,7 @@ namespace TestDriven.Services.TestRunner
                 }
 
                 string vsStackFrame = "\t" + VSUtils.Provider.GetVisualStudioStackFrame(line);
-                if (!first)
+                if (!taskItemAdded)
                 {
                     StackFrame frame = VSUtils.Provider.GetStackFrame(line);
                     if (frame != null)
@@ -236,7 +236,7 @@ namespace TestDriven.Services.TestRunner
                         int lineNumber = frame.GetFileLineNumber();
                         outputTaskItemStackTrace(
                             vsStackFrame, fileName, lineNumber, exception, taskPriority);
-                        first = true;
+                        taskItemAdded = true;
                     }
                     else
                         output.WriteLine(vsStackFrame);
@@ -244,10 +244,10 @@ namespace TestDriven.Services.TestRunner
                 else
                     output.WriteLine(vsStackFrame);
             }
-            if (!first)
+            if (!taskItemAdded)
             {
                 outputTaskItemStackTrace("", "", 0, exception, taskPriority);
-                first = true;
+                taskItemAdded = true;
             }
         }
 

@@ -9,7 +9,7 @@ namespace TortaTec.EnvDte
 		bool Visit	(ProjectItem projectItem);
 		bool Visit	(CodeNamespace codeNamespace);
 		bool Visit	(CodeClass codeClass);
-		bool Visit	(CodeInterface codeClass);
+		bool Visit	(CodeInterface codeInterface);
 		bool Visit	(CodeFunction codeFunction);
 
 		bool Visit	(Exception e);
