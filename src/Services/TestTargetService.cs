@@ -144,7 +144,7 @@ namespace TestDriven.Services{
 		}
 
 		private static void collectProjectItem(ArrayList targetList, ProjectItem projectItem){
-			if(projectItem.Kind=="{6BB5F8EF-4483-11D3-8BCF-00C04F8EC28C}"){
+			if(projectItem.Kind==EnvDTE.Constants.vsProjectItemKindPhysicalFolder){
 				// Check sub project items
 				foreach(ProjectItem pi in projectItem.ProjectItems){
 					collectProjectItem(targetList, pi);
@@ -174,7 +174,7 @@ namespace TestDriven.Services{
 		}
 
 		private static UIHierarchy getUIHierarchy(DTE dte){
-			Window window = dte.Windows.Item("{3AE79031-E1BC-11D0-8F78-00A0C9110057}");
+			Window window = dte.Windows.Item(EnvDTE.Constants.vsWindowKindSolutionExplorer);
 			return (UIHierarchy)window.Object;
 		}
 

@@ -104,7 +104,7 @@ namespace TestDriven.Services
 				throw new ApplicationException("Test and TestFixture not defined in args");
 
 			ProjectItem projectItem = codeElement.ProjectItem;
-			projectItem.Open("{7651A701-06E5-11D1-8EBD-00A0C90F26EA}");
+			projectItem.Open(EnvDTE.Constants.vsViewKindCode);
 			Document doc = projectItem.Document;
 			doc.Activate();
 			TextDocument textDoc = (TextDocument)doc.Object("TextDocument");

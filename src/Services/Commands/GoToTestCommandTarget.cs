@@ -53,7 +53,7 @@ namespace TestDriven.Services.Commands
 			// Navigate to code element
 			ProjectItem projItem = codeElement.ProjectItem;
 			projItem.Open(
-				"{7651A701-06E5-11D1-8EBD-00A0C90F26EA}");
+				EnvDTE.Constants.vsViewKindCode);
 			TextDocument textDocument = (TextDocument) 
 				projItem.Document.Object("TextDocument");
 			TextPoint textPoint = codeElement.GetStartPoint(vsCMPart.vsCMPartNavigate);
